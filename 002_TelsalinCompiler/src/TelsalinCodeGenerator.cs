@@ -147,11 +147,10 @@ public class TelsalinCodeGenerator : CodeCompiler {
 						builder.Append(",");
 
 					if ( 0==quoteChars%2){
-						//if need to open a quote be open with dq not sq
 						builder.Append(AV.U(13));
 						quoteChars++;
 						}
-					builder.Append("\"");
+					builder.Append(AV.U(13));builder.Append(AV.U(13));//a quote is doubled inside quotes
 					DQNeeded=0;
 					break;
 				case '\\':	//may not ever need ot be escaped in APL but need to prevent escapes
