@@ -76,12 +76,14 @@ namespace TelsalinNet
   public unsafe delegate void DisplayFn(sTelsalinInterfaces* sd, char* text);
   public unsafe delegate int RunThreadFn(sTelsalinInterfaces* sd, void* map);
   public unsafe delegate void UnloadDomainFn(sTelsalinInterfaces* sd, char* domain, char* ass);
+  public unsafe delegate int NewInstanceFn(sTelsalinInterfaces* sd, char* name, Pocket* ws, Pocket** result);
 
   // <summary>
   // sTelsalinInterfaces - the interpreter's interface table: what the bridge calls back.
   // CallFunction runs an APL function, or a property when prop is given, of an instance or class;
   // AccessField reads (value null) or writes a field; Display shows text in the session; RunThread
-  // runs an APL thread; UnloadDomain tells the interpreter that a domain unloads.
+  // runs an APL thread; UnloadDomain tells the interpreter that a domain unloads; NewInstance makes an
+  // instance of the named class of the workspace ws (its bytes), its index in *result.
   // </summary>
   public struct sTelsalinInterfaces
   {
@@ -90,5 +92,6 @@ namespace TelsalinNet
     public IntPtr Display;
     public IntPtr RunThread;
     public IntPtr UnloadDomain;
+    public IntPtr NewInstance;
   }
 }

@@ -19,6 +19,7 @@ namespace TelsalinHost
     public Hashtable Functions = new Hashtable();
     public Hashtable Fields = new Hashtable();
     public StringBuilder Shown = new StringBuilder();
+    public ArrayList Instances = new ArrayList();
     private Delegate[] keep;
 
     public Session()
@@ -28,13 +29,15 @@ namespace TelsalinHost
       DisplayFn display = Display;
       RunThreadFn thread = RunThread;
       UnloadDomainFn unload = UnloadDomain;
-      keep = new Delegate[] { call, field, display, thread, unload };
+      NewInstanceFn make = NewInstance;
+      keep = new Delegate[] { call, field, display, thread, unload, make };
       Table = (sTelsalinInterfaces*)Marshal.AllocHGlobal(sizeof(sTelsalinInterfaces));
       Table->CallFunction = Marshal.GetFunctionPointerForDelegate(call);
       Table->AccessField = Marshal.GetFunctionPointerForDelegate(field);
       Table->Display = Marshal.GetFunctionPointerForDelegate(display);
       Table->RunThread = Marshal.GetFunctionPointerForDelegate(thread);
       Table->UnloadDomain = Marshal.GetFunctionPointerForDelegate(unload);
+      Table->NewInstance = Marshal.GetFunctionPointerForDelegate(make);
     }
 
     public void Register(string name, AplFunction fn)
@@ -86,6 +89,14 @@ namespace TelsalinHost
     private void UnloadDomain(sTelsalinInterfaces* sd, char* domain, char* ass)
     {
       Display(sd, "unload " + new string(domain) + " " + new string(ass));
+    }
+
+    // A new instance is the class's name in Instances; its index counts from 1.
+    private int NewInstance(sTelsalinInterfaces* sd, char* name, Pocket* ws, Pocket** result)
+    {
+      lock (Instances)
+        *result = Pocket.Make(Instances.Add(new string(name)) + 1);
+      return 0;
     }
 
     private void Display(sTelsalinInterfaces* sd, string text)
