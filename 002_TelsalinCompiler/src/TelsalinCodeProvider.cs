@@ -21,5 +21,13 @@ namespace Telsalin.Compiler
     [Obsolete]
     public override ICodeGenerator CreateGenerator() { return generator; }
 
+    /// <summary>
+    /// One unit goes through the generator's FromDom, which compiles a workspace that the unit names.
+    /// </summary>
+    public override CompilerResults CompileAssemblyFromDom(CompilerParameters options, params System.CodeDom.CodeCompileUnit[] units) {
+      if (1 == units.Length) return ((ICodeCompiler)generator).CompileAssemblyFromDom(options, units[0]);
+      return base.CompileAssemblyFromDom(options, units);
+    }
+
   }
 }

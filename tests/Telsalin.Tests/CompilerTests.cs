@@ -111,7 +111,6 @@ public class CompilerTests
     CodeSnippetCompileUnit ws = new CodeSnippetCompileUnit("");
     ws.LinePragma = new CodeLinePragma(Temp(".dws", Good), 1);
     o = new CompilerParameters { GenerateInMemory = true };
-    // one unit through the provider's compiler reaches FromDom (the provider's own call goes to FromDomBatch)
-    Assert.NotNull(provider.CreateCompiler().CompileAssemblyFromDom(o, ws).CompiledAssembly.GetType("A.B"));
+    Assert.NotNull(provider.CompileAssemblyFromDom(o, ws).CompiledAssembly.GetType("A.B"));
   }
 }
