@@ -959,6 +959,16 @@ internal class TelsalinErrorException : System.Exception
   public unsafe TelsalinErrorException(Char* msg) : base(new string(msg))
   {
   }
+
+  // An APL error: its number as HResult, its source, and its APL stack ahead of the .NET one.
+  public string stack;
+  public unsafe TelsalinErrorException(int error, Char* msg, Char* stack, Char* source) : base(new string(msg))
+  {
+    HResult = error;
+    this.stack = new string(stack);
+    Source = new string(source);
+  }
+  public override string StackTrace { get { return null == base.StackTrace ? stack : stack + Environment.NewLine + base.StackTrace; } }
 }
 
 internal class MetadataReader
