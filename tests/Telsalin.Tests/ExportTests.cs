@@ -84,15 +84,7 @@ public unsafe class ExportTests
 
     object seen = null;
     c.GetEvent("Changed").AddEventHandler(o, new EventHandler((s, e) => seen = s));
-    try
-    {
-      bridge.RaiseEvent(session.Table, Module1.SaveObject(o), S("Changed"), LOCALP.Make(new object[] { o, EventArgs.Empty }));
-    }
-    catch (NotImplementedException)
-    {
-      // RaiseEvent is another part's: until it is there, invoke the field it reads as it would.
-      ((Delegate)c.GetField("Changed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o)).DynamicInvoke(o, EventArgs.Empty);
-    }
+    Assert.Equal(1, bridge.RaiseEvent(session.Table, Module1.SaveObject(o), S("Changed"), LOCALP.Make(new object[] { o, EventArgs.Empty })));
     Assert.Same(o, seen);
 
     ToTelsalin t = (ToTelsalin)c.GetField("_telsalin", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
