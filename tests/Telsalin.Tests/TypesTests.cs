@@ -118,7 +118,11 @@ public unsafe class TypesTests
   [Fact]
   public void BadAssemblyName()
   {
-    IntPtr bad = (IntPtr)S("System.Xml.dll;No.Such.Assembly");
-    Assert.Throws<FileNotFoundException>(() => Module1._LoadAssemblies(sd, null, null, (char*)bad));
+    Session s = new Session();
+    ToTelsalinDelegates b = new ToTelsalinDelegates(s.Table);
+    Assert.True(null == b.LoadAssemblies(s.Table, null, null, S("System.Xml.dll;No.Such.Assembly")));
+    Assert.Contains("FileNotFoundException", s.Shown.ToString());
+    Assert.True(null == b.LoadAssemblies(s.Table, null, null, S("Other.Bad")));
+    Assert.DoesNotContain("Other.Bad", s.Shown.ToString());
   }
 }

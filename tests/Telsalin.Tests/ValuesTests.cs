@@ -42,7 +42,13 @@ public unsafe class ValuesTests
     Call(h, "Append", "ab");
     Call(h, "Append", 5);
     Assert.Equal("xab52.5", Call(h, "Append", 2.5).ToString());
-    Assert.Equal(7, Call(h, "Length", null, 1));
+    int syn;
+    void* list;
+    fixed (char* n = "Append")
+      Assert.Equal((int)MemberTypes.Method, b.IsMember(sd, h, null, n, &syn, &list, 0));
+    Assert.Equal(1, b.CallMethod(sd, h, list, LOCALP.Make("c"), 0));
+    Assert.Equal("xab52.5c", V(h).ToString());
+    Assert.Equal(8, Call(h, "Length", null, 1));
     Assert.Equal(1, b.SetProperty(sd, h, H(typeof(StringBuilder).GetProperty("Capacity")), LOCALP.Make(100), 0));
     Assert.Equal(100, ((StringBuilder)V(h)).Capacity);
     Dictionary<string, int> d = new Dictionary<string, int>();
