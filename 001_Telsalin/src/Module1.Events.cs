@@ -31,20 +31,12 @@ namespace TelsalinNet
       public void* map;
 
       // <summary>
-      // Fire - the APL result as the delegate's result type; an APL error is thrown as a
-      // TelsalinErrorException with its number and message.
+      // Fire - the APL result as the delegate's result type, through SyncCall (an APL error is thrown
+      // as a TelsalinErrorException with its number and message).
       // </summary>
       public object Fire(object[] args)
       {
-        Pocket* r = null;
-        int err;
-        fixed (char* p = fn)
-          err = ((CallFunctionFn)Marshal.GetDelegateForFunctionPointer(sd->CallFunction, typeof(CallFunctionFn)))(sd, inst, cls, p, null, ObjectToPock(sd, args), &r);
-        object v = PockToType(sd, &r, (int)tagNET_TO_APL.YIELD_CLEANUP, 0 != err || Utils.IsVoid(rslt) ? null : rslt);
-        if (0 != err)
-          fixed (char* m = Convert.ToString(v))
-            throw new TelsalinErrorException(err, m, null, null);
-        return v;
+        return SyncCall(sd, inst, cls, 0, fn, null, args, Utils.IsVoid(rslt) ? null : rslt);
       }
 
       // <summary>
@@ -64,36 +56,17 @@ namespace TelsalinNet
     private static Delegate Handler(Type type, Callback cb)
     {
       MethodInfo invoke = type.GetMethod("Invoke");
-      ParameterInfo[] ps = invoke.GetParameters();
-      Type[] types = new Type[ps.Length + 1];
+      Type[] pars = ParamTypes(invoke);
+      Type[] types = new Type[pars.Length + 1];
       types[0] = typeof(Callback);
-      int i = 0;
-      while (i < ps.Length)
-      {
-        types[i + 1] = ps[i].ParameterType;
-        i++;
-      }
+      pars.CopyTo(types, 1);
       cb.rslt = invoke.ReturnType;
       DynamicMethod dm = new DynamicMethod("Fire", invoke.ReturnType, types, typeof(Callback), true);
       ILGenerator il = dm.GetILGenerator();
       il.Emit(OpCodes.Ldarg_0);
-      il.Emit(OpCodes.Ldc_I4, ps.Length);
-      il.Emit(OpCodes.Newarr, typeof(object));
-      for (i = 0; i < ps.Length; i++)
-      {
-        il.Emit(OpCodes.Dup);
-        il.Emit(OpCodes.Ldc_I4, i);
-        il.Emit(OpCodes.Ldarg, (short)(i + 1));
-        if (types[i + 1].IsValueType)
-          il.Emit(OpCodes.Box, types[i + 1]);
-        il.Emit(OpCodes.Stelem_Ref);
-      }
+      ArgArray(il, pars);
       il.Emit(OpCodes.Call, typeof(Callback).GetMethod("Fire"));
-      if (Utils.IsVoid(cb.rslt))
-        il.Emit(OpCodes.Pop);
-      else
-        il.Emit(OpCodes.Unbox_Any, cb.rslt);
-      il.Emit(OpCodes.Ret);
+      Return(il, cb.rslt);
       return dm.CreateDelegate(type, cb);
     }
 
@@ -139,17 +112,12 @@ namespace TelsalinNet
     // </summary>
     private static object[] ArgsFor(sTelsalinInterfaces* sd, LOCALP* lp, MethodInfo m)
     {
-      ParameterInfo[] ps = m.GetParameters();
-      object v = PockToType(sd, lp->pp, 0, null);
-      object[] list = null == v ? new object[0] : v as object[];
-      if (null == list)
-        list = new object[] { v };
-      object[] rslt = new object[list.Length];
+      Type[] types = ParamTypes(m);
+      object[] rslt = Args(sd, PP(lp));
       int i = 0;
-      while (i < list.Length)
+      while (i < rslt.Length)
       {
-        Pocket* p = ObjectToPock(sd, list[i]);
-        rslt[i] = PockToType(sd, &p, (int)tagNET_TO_APL.YIELD_CLEANUP, ps[i].ParameterType);
+        rslt[i] = ToType(ToApl(rslt[i]), types[i]);
         i++;
       }
       return rslt;

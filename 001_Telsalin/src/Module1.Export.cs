@@ -115,17 +115,11 @@ namespace TelsalinNet
       il.Emit(OpCodes.Ldstr, f.Name);
       il.Emit(OpCodes.Ldnull);
       il.Emit(OpCodes.Ldc_I4_0);
-      il.Emit(OpCodes.Ldc_I4, f.ArgTypes.Length);
-      il.Emit(OpCodes.Newarr, typeof(object));
+      ArgArray(il, f.ArgTypes);
       int i = 0;
       while (i < f.ArgTypes.Length)
       {
         m.DefineParameter(i + 1, ParameterAttributes.None, f.ArgNames[i]);
-        il.Emit(OpCodes.Dup);
-        il.Emit(OpCodes.Ldc_I4, i);
-        il.Emit(OpCodes.Ldarg, (short)(i + 1));
-        Box(il, f.ArgTypes[i]);
-        il.Emit(OpCodes.Stelem_Ref);
         i++;
       }
       TypeOf(il, f.ReturnType);
@@ -281,15 +275,15 @@ namespace TelsalinNet
     }
 
     // <summary>
-    // Result - the APL result of a call as the type, the array freed; a non-zero err is an APL error
-    // and its message is thrown.
+    // Result - the APL result of a call as the type, the array freed; a non-zero err is an APL error,
+    // thrown with its number and message.
     // </summary>
     private static object Result(sTelsalinInterfaces* sd, int err, Pocket** r, Type type)
     {
       object v = PockToType(sd, r, (int)tagNET_TO_APL.YIELD_CLEANUP, 0 != err ? typeof(string) : type);
       if (0 != err)
         fixed (char* m = (string)v)
-          throw new TelsalinErrorException(m);
+          throw new TelsalinErrorException(err, m, null, null);
       return v;
     }
 
@@ -363,6 +357,23 @@ namespace TelsalinNet
         il.Emit(OpCodes.Ldnull);
       else
         il.Emit(OpCodes.Ldstr, s);
+    }
+
+    // ArgArray - pushes an object[] of the arguments 1 to n, of the types given, boxed.
+    private static void ArgArray(ILGenerator il, Type[] types)
+    {
+      il.Emit(OpCodes.Ldc_I4, types.Length);
+      il.Emit(OpCodes.Newarr, typeof(object));
+      int i = 0;
+      while (i < types.Length)
+      {
+        il.Emit(OpCodes.Dup);
+        il.Emit(OpCodes.Ldc_I4, i);
+        il.Emit(OpCodes.Ldarg, (short)(i + 1));
+        Box(il, types[i]);
+        il.Emit(OpCodes.Stelem_Ref);
+        i++;
+      }
     }
 
     private static void Box(ILGenerator il, Type t)

@@ -221,7 +221,7 @@ namespace TelsalinNet
       return 1;
     }
 
-    private static Type[] ParamTypes(MethodBase mb)
+    internal static Type[] ParamTypes(MethodBase mb)
     {
       ParameterInfo[] ps = mb.GetParameters();
       Type[] ts = new Type[ps.Length];

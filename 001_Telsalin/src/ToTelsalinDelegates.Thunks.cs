@@ -51,17 +51,9 @@ public partial class ToTelsalinDelegates
       return (Type)made[m.Name];
     if (null == thunkTypes)
       thunkTypes = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("TelsalinThunks"), AssemblyBuilderAccess.Run).DefineDynamicModule("TelsalinThunks");
-    ParameterInfo[] pars = m.GetParameters();
-    Type[] types = new Type[pars.Length];
-    int i = 0;
-    while (i < pars.Length)
-    {
-      types[i] = pars[i].ParameterType;
-      i++;
-    }
     TypeBuilder tb = thunkTypes.DefineType("Thunk_" + m.Name, TypeAttributes.Public | TypeAttributes.Sealed, typeof(MulticastDelegate));
     tb.DefineConstructor(MethodAttributes.Public | MethodAttributes.RTSpecialName | MethodAttributes.SpecialName | MethodAttributes.HideBySig, CallingConventions.Standard, new Type[] { typeof(object), typeof(IntPtr) }).SetImplementationFlags(MethodImplAttributes.Runtime);
-    tb.DefineMethod("Invoke", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, m.ReturnType, types).SetImplementationFlags(MethodImplAttributes.Runtime);
+    tb.DefineMethod("Invoke", MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, m.ReturnType, Module1.ParamTypes(m)).SetImplementationFlags(MethodImplAttributes.Runtime);
     made[m.Name] = tb.CreateType();
     return (Type)made[m.Name];
   }
