@@ -827,6 +827,18 @@ namespace Telsalin
     private System.Type _type;
 
     /// <summary>
+    /// A reference that starts with value; its type is that of value (object when null).
+    /// </summary>
+    public ByRef(object value)
+    {
+      _value = value;
+      _original = value;
+      _type = (null != value ? value.GetType() : typeof(object));
+      if (Utils.ObjectIsArray(value))
+        _flags = 4;
+    }
+
+    /// <summary>
     /// Value of reference element
     /// </summary>
     public Object Value

@@ -29,7 +29,7 @@ namespace TelsalinNet
       if (o is bool)
         return (bool)o ? 1 : 0;
       Array a = o as Array;
-      if (null == a || o is object[])
+      if (null == a)
         return o;
       object[] rslt = new object[a.Length];
       int i = 0;
@@ -151,11 +151,16 @@ namespace TelsalinNet
     // <summary>
     // Fit - the cost of passing the value as the type: 0 of that very type, 1 an instance of it
     // (null for a reference type), 2 converted by the PockToType rules (in c), -1 it does not fit.
+    // A ByRef fits a ref/out parameter by its Value.
     // </summary>
     private static int Fit(object v, Type t, out object c)
     {
       if (t.IsByRef)
+      {
         t = t.GetElementType();
+        if (v is Telsalin.ByRef)
+          v = ((Telsalin.ByRef)v).Value;
+      }
       c = v;
       if (null == v)
         return t.IsValueType ? -1 : 1;
@@ -179,8 +184,9 @@ namespace TelsalinNet
     // <summary>
     // Call - runs the candidate that fits the arguments on obj (without it when static; a
     // constructor on a null obj makes a new one). When baseref is set it runs non-virtually, and an
-    // override declared by obj's own class gives way to its base class's method. Its result; NoFit
-    // when no candidate fits. The member's exception is thrown as it is.
+    // override declared by obj's own class gives way to its base class's method. What it leaves in a
+    // ref/out parameter is set back into the ByRef given for it. Its result; NoFit when no candidate
+    // fits. The member's exception is thrown as it is.
     // </summary>
     private static object Call(object obj, object cands, int set, object[] args, int baseref)
     {
@@ -206,6 +212,10 @@ namespace TelsalinNet
         ExceptionDispatchInfo.Capture(e.InnerException).Throw();
         throw;
       }
+      ParameterInfo[] ps = mb.GetParameters();
+      for (int i = 0; i < ps.Length; i++)
+        if (ps[i].ParameterType.IsByRef && args[i] is Telsalin.ByRef)
+          ((Telsalin.ByRef)args[i]).Value = conv[i];
       return r;
     }
 

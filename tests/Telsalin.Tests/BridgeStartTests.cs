@@ -71,7 +71,9 @@ public unsafe class BridgeStartTests
     string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
     Directory.CreateDirectory(dir);
     string copy = Path.Combine(dir, "x_ad_1telsalin120.so");
-    Assert.True(null != ToTelsalin.MakeTempCopy("/lib/x86_64-linux-gnu/libz.so.1", copy));
+    // The machine's own zlib, in the folder of its kind (x86_64-linux-gnu, aarch64-linux-gnu).
+    string lib = Path.Combine(Array.Find(Directory.GetDirectories("/lib"), d => File.Exists(Path.Combine(d, "libz.so.1"))), "libz.so.1");
+    Assert.True(null != ToTelsalin.MakeTempCopy(lib, copy));
     Assert.False(File.Exists(copy));
     File.WriteAllText(copy, "");
     File.WriteAllText(Path.Combine(dir, "keep.so"), "");

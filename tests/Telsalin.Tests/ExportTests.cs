@@ -20,8 +20,8 @@ public unsafe class ExportTests
 
   static char* S(string s) { return null == s ? null : Module1.StringToHGlobal(s); }
 
-  // Describes class C (on base) with Add(a, b), field Count (4 at first) and event Changed, writes the
-  // assembly asm and loads it.
+  // Describes class C (on base) with Add(a, b), Take(xs, f, c), field Count (4 at first) and event
+  // Changed, writes the assembly asm and loads it.
   static Type Build(string asm, string @base, Type result, out object typeBuilder)
   {
     sTelsalinInterfaces* sd = session.Table;
@@ -31,6 +31,7 @@ public unsafe class ExportTests
     void* ws = bridge.NewWorkspace(sd, S(asm), S(wsFile), S(Path.Combine(dir, asm + ".dll")), 0, 0, 1);
     void* ns = bridge.NewNamespace(sd, ws, null, LOCALP.Make(new object[] { null, "Init" }), 1, S("C"), S(@base), null, S("calc.apl"), null, 2);
     bridge.EmitFunction(sd, ws, ns, LOCALP.Make(new object[] { "Add", result, new object[] { typeof(double), typeof(double) }, new object[] { "a", "b" }, (int)MethodAttributes.Public }));
+    bridge.EmitFunction(sd, ws, ns, LOCALP.Make(new object[] { "Take", null, new object[] { typeof(int[]), typeof(bool), typeof(char) }, new object[] { "xs", "f", "c" }, (int)MethodAttributes.Public }));
     bridge.EmitField(sd, ws, ns, LOCALP.Make(new object[] { "Count", typeof(int), 4 }), 0);
     bridge.EmitEvent(sd, ws, ns, LOCALP.Make(new object[] { "Changed", typeof(EventHandler) }));
     typeBuilder = Module1.GetSavedObject(bridge.GetTypeBuilder(sd, ns));
@@ -90,6 +91,18 @@ public unsafe class ExportTests
     ToTelsalin t = (ToTelsalin)c.GetField("_telsalin", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
     t.unload_domain(null, EventArgs.Empty);
     Assert.Contains("unload " + AppDomain.CurrentDomain.FriendlyName + " ExportB", session.Shown.ToString());
+  }
+
+  [Fact]
+  public void AplReceivesAplValues()
+  {
+    object tb;
+    Type c = Build("ExportE", null, typeof(double), out tb);
+    object got = null;
+    session.Register("Take", (inst, cls, args) => got = args);
+    Module1.Bridge = bridge;
+    c.GetMethod("Take").Invoke(Activator.CreateInstance(c), new object[] { new[] { 1, 2, 3 }, true, 'z' });
+    Assert.Equal(new object[] { new object[] { 1, 2, 3 }, 1, "z" }, got);
   }
 
   [Fact]

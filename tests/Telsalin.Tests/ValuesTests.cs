@@ -87,19 +87,32 @@ public unsafe class ValuesTests
     Assert.Equal(0, b.InUse(h));
     Pocket* p = Pocket.Make(new object[] { 1, 2.0 });
     Assert.Equal(new long[] { 1, 2 }, Module1.PockToType(sd, &p, 0, typeof(long[])));
-    Telsalin.ByRef r = ByRef(typeof(int), 0, null);
-    r.SetValue(sd, LOCALP.Make(3.0));
-    Assert.Equal(3, r.Value);
   }
 
-  static Telsalin.ByRef ByRef(Type t, uint flags, object original)
+  [Fact]
+  public void ReferenceArgumentSetBack()
   {
-    Telsalin.ByRef r = new Telsalin.ByRef();
-    object[] v = { t, flags, original };
-    string[] n = { "_type", "_flags", "_original" };
-    for (int i = 0; i < 3; i++)
-      typeof(Telsalin.ByRef).GetField(n[i], BindingFlags.NonPublic | BindingFlags.Instance).SetValue(r, v[i]);
-    return r;
+    void* r;
+    fixed (char* n = "Telsalin.ByRef")
+      r = b.Load(sd, null, n, null, LOCALP.Make(0));
+    Telsalin.ByRef v = (Telsalin.ByRef)V(r);
+    Assert.Equal(1, Call(H(typeof(int)), "TryParse", new object[] { "42", v }));
+    Assert.Equal(42, v.Value);
+    Assert.Equal(0, Call(H(typeof(int)), "TryParse", new object[] { "x", v }));
+    Assert.Equal(0, v.Value);
+    Assert.Equal(1, b.SetProperty(sd, r, H(typeof(Telsalin.ByRef).GetProperty("Value")), LOCALP.Make(3.0), 0));
+    Assert.Equal(3, v.Value);
+  }
+
+  public static class R { public static void Renew(ref int[] a) { a = new int[] { 7, 8, 9 }; } }
+
+  [Fact]
+  public void ArrayReferenceCopiedIntoTheOriginal()
+  {
+    int[] a = { 1, 2, 3 };
+    void* r = b.Load(sd, null, null, H(typeof(Telsalin.ByRef)), LOCALP.Make(a));
+    Call(H(typeof(R)), "Renew", V(r));
+    Assert.Equal(new[] { 7, 8, 9 }, a);
   }
 
   [Fact]
@@ -164,8 +177,8 @@ public unsafe class ValuesTests
     void* h = H(new StringBuilder());
     Assert.Equal(0, b.SetProperty(sd, h, H(typeof(StringBuilder).GetProperty("Capacity")), LOCALP.Make("abc"), 0));
     Assert.Equal(0, b.CallMethod(sd, h, H(typeof(StringBuilder).GetMember("Insert")), LOCALP.Make(new object[] { "x", "y" }), 0));
-    Assert.Throws<InvalidCastException>(() => ByRef(typeof(int), 0, null).SetValue(sd, LOCALP.Make("abc")));
-    Assert.Throws<ByRefException>(() => ByRef(typeof(int[]), 4, new int[1]).SetValue(sd, LOCALP.Make(new object[] { 1, 2 })));
+    Assert.Throws<InvalidCastException>(() => new Telsalin.ByRef(0).SetValue(sd, LOCALP.Make("abc")));
+    Assert.Throws<ByRefException>(() => new Telsalin.ByRef(new int[1]).SetValue(sd, LOCALP.Make(new object[] { 1, 2 })));
   }
 
   [Fact]
