@@ -11,7 +11,7 @@ namespace TelsalinNet
     // the positions the generator uses, and the character at each (as the generator uses it)
     static readonly int[] At = { 13, 15, 48, 78, 83, 160, 161, 162, 163, 164, 165, 166, 167, 168, 169, 170, 171,
       174, 183, 184, 185, 186, 192, 193, 194, 215, 244, 245, 247, 248, 253 };
-    const string Chars = "'⍵0NS<≤=≥>≠∨∧-+÷×⍴∇⊤(⊂|;,\"⋄←⍝)⎕";
+    const string Chars = "'⍵0NS<≤=≥>≠∨∧-+÷×⍴∇^(⊂|;,\"⋄←⍝)⎕";
 
     // <summary>
     // The character at position i.

@@ -65,7 +65,7 @@ public class TelsalinCodeGenerator : CodeCompiler {
     protected override CompilerResults FromDom(CompilerParameters p,System.CodeDom.CodeCompileUnit e) {
 	 if (e is System.CodeDom.CodeSnippetCompileUnit){
 	  System.CodeDom.CodeSnippetCompileUnit su=(System.CodeDom.CodeSnippetCompileUnit)e;
-       if (IsWorkspace(su.LinePragma.FileName))
+       if (null!=su.LinePragma && IsWorkspace(su.LinePragma.FileName))
 		return FromFile(p,su.LinePragma.FileName);
      }
 
@@ -246,10 +246,6 @@ public class TelsalinCodeGenerator : CodeCompiler {
 		arguments += " /nomessages";
 		arguments += " ";
 		arguments += options.CompilerOptions;
-		arguments += " ";
-		arguments += " ";
-		arguments += options.CompilerOptions;
-		arguments += " ";
 		if (!options.IncludeDebugInformation)
                     arguments += " /runtime";
 		arguments += " /t:library";
@@ -332,6 +328,7 @@ public class TelsalinCodeGenerator : CodeCompiler {
 			}
 			while (sInputLine != null);
 		}
+		fileOutputReader.Close();
 		if (!results.Errors.HasErrors && options.GenerateInMemory) {
 			// read the assembly into memory
 			FileStream stream = new FileStream(options.OutputAssembly, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -710,10 +707,12 @@ public class TelsalinCodeGenerator : CodeCompiler {
     }
 
     protected override void GenerateSnippetCompileUnit(CodeSnippetCompileUnit e) {
-        GenerateLinePragmaStart(e.LinePragma);
+        if (null != e.LinePragma)
+            GenerateLinePragmaStart(e.LinePragma);
         this.InsertedLineCount += 1 + CountLines(e.Value);
         this.Output.WriteLine(e.Value);
-        GenerateLinePragmaEnd(e.LinePragma);
+        if (null != e.LinePragma)
+            GenerateLinePragmaEnd(e.LinePragma);
     }
 
     protected override void GenerateSnippetStatement(CodeSnippetStatement e) {
@@ -1096,7 +1095,7 @@ public class TelsalinCodeGenerator : CodeCompiler {
 
         // the set block can't have a signature because there is no return type
         // but we do need :Implements
-        this.GenerateFnHeader(("set" + e.Name), e.SetStatements, pds, e.Attributes, null);
+        this.GenerateFnHeader(("set_" + e.Name), e.SetStatements, pds, e.Attributes, null);
         AV.Write(Output,":Implements PropertySet ");
         AV.Write(Output,e.Name);
         this.Output.WriteLine();
@@ -1441,12 +1440,10 @@ public class TelsalinCodeGenerator : CodeCompiler {
 
     protected override string CreateEscapedIdentifier(string e) {
         // do we need thuis? could we have 'do=7'? ( i don't want them )
-        this.OutputComment(e.ToString());
         return e.ToString();
     }
 
     protected override string CreateValidIdentifier(string e) {
-        this.OutputComment(e.ToString());
         return e.ToString();
     }
 
@@ -1491,7 +1488,7 @@ public class TelsalinCodeGenerator : CodeCompiler {
                 AV.Write(Output,184);
                 break;
             case CodeBinaryOperatorType.BitwiseOr :
-                AV.Write(Output,184);
+                AV.Write(Output,166);
                 break;
             case CodeBinaryOperatorType.BooleanAnd :
                 AV.Write(Output,167);

@@ -63,13 +63,15 @@ public class CompilerTests
     Assert.Equal("(,'''')", Expr(new CodePrimitiveExpression("'")));
     Assert.Equal("'a',⎕AV[⎕IO+2],'b\"'", Expr(new CodePrimitiveExpression("a\nb\"")));
     Assert.Equal("(⎕NS'')", Expr(new CodePrimitiveExpression(null)));
-    string ops = "+-×÷|<≤=≥>≠∧∨⊤";
+    Assert.Equal("do", provider.CreateEscapedIdentifier("do"));
+    Assert.Equal("x", provider.CreateValidIdentifier("x"));
+    string ops = "+-×÷|<≤=≥>≠∧∨^∨";
     CodeBinaryOperatorType[] types = { CodeBinaryOperatorType.Add, CodeBinaryOperatorType.Subtract,
       CodeBinaryOperatorType.Multiply, CodeBinaryOperatorType.Divide, CodeBinaryOperatorType.Modulus,
       CodeBinaryOperatorType.LessThan, CodeBinaryOperatorType.LessThanOrEqual, CodeBinaryOperatorType.ValueEquality,
       CodeBinaryOperatorType.GreaterThanOrEqual, CodeBinaryOperatorType.GreaterThan,
       CodeBinaryOperatorType.IdentityInequality, CodeBinaryOperatorType.BooleanAnd, CodeBinaryOperatorType.BooleanOr,
-      CodeBinaryOperatorType.BitwiseOr };
+      CodeBinaryOperatorType.BitwiseAnd, CodeBinaryOperatorType.BitwiseOr };
     for (int i = 0; i < types.Length; i++)
       Assert.Equal("(a" + ops[i] + "b)", Expr(new CodeBinaryOperatorExpression(
         new CodeVariableReferenceExpression("a"), types[i], new CodeVariableReferenceExpression("b"))));
@@ -112,5 +114,7 @@ public class CompilerTests
     ws.LinePragma = new CodeLinePragma(Temp(".dws", Good), 1);
     o = new CompilerParameters { GenerateInMemory = true };
     Assert.NotNull(provider.CompileAssemblyFromDom(o, ws).CompiledAssembly.GetType("A.B"));
+    o = new CompilerParameters { GenerateInMemory = true };
+    Assert.NotNull(provider.CompileAssemblyFromDom(o, new CodeSnippetCompileUnit(Good)).CompiledAssembly.GetType("A.C"));
   }
 }
