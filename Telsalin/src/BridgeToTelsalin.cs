@@ -137,13 +137,13 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
     // </summary>
     public unsafe int IsMember(sTelsalinInterfaces* sdyalog, void* handle, void* type, Char* name, int* fnsyn, void** list, int flags)
     {
-      object obj1 = Module1.GetSavedObject(handle);
-      Type type1 = Module1.GetSavedType(obj1, type);
+      object obj = Module1.GetSavedObject(handle);
+      Type targetType = Module1.GetSavedType(obj, type);
       // A handle with no resolvable type is reported as "not a member" (0).
-      if (null == type1)
+      if (null == targetType)
         return 0;
 
-      return Module1._IsMember(type1, obj1, name, fnsyn, list, flags);
+      return Module1._IsMember(targetType, obj, name, fnsyn, list, flags);
     }
 
     // <summary>
@@ -397,7 +397,6 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
     // </summary>
     public unsafe int Break(sTelsalinInterfaces* sdyalog, Char* str)
     {
-      string cmt = new string(str);
       System.Diagnostics.Debugger.Break();
       return 1;
     }
@@ -414,7 +413,7 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
     // </summary>
     public unsafe int InUse(void* handle)
     {
-      return (int)Module1.IsAllocated(handle);
+      return Module1.IsAllocated(handle);
     }
 
     // <summary>
@@ -635,17 +634,17 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 
     public unsafe Pocket* GetMembers(sTelsalinInterfaces* sdyalog, void* handle, void* type, int classes, int NonPublic) {
       object o = Module1.GetSavedObject(handle);
-      Type type1 = Module1.GetSavedType(o, type);
+      Type targetType = Module1.GetSavedType(o, type);
       // A handle that resolves to no type gives a null result rather than an empty list.
-      if (type1 == null) return null;
+      if (targetType == null) return null;
       BindingFlags flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy;
       // NonPublic widens the search to private and protected members; otherwise only public ones
       // are listed.
       flags = NonPublic == 0 ? flags : BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
       // Instance members are added when there is an instance, or when the top bit of classes is
       // set even for a bare type; without either, only static members are listed.
-      flags |= o != null|| (classes & 0x80000000) != 0 ? BindingFlags.Instance : 0; //<-- instance members only for an instance or when the top bit of classes is set.
-      return Module1._GetMembers(sdyalog, type1, classes, flags);
+      flags |= o != null|| (classes & 0x80000000) != 0 ? BindingFlags.Instance : 0;
+      return Module1._GetMembers(sdyalog, targetType, classes, flags);
     }
 
     // <summary>
@@ -991,11 +990,9 @@ internal class MetadataReader
   // or its full display name if it has no simple name.
   public string GetAssemblyName(Assembly Ass)
   {
-    string assemblyName;
     AssemblyName an = Ass.GetName(false);
     // Falls back to the full display name when the simple name is null.
-    assemblyName = an.Name ?? an.ToString();
-    return assemblyName;
+    return an.Name ?? an.ToString();
   }
 
   // <summary>
@@ -1175,10 +1172,10 @@ public partial class ToTelsalin
     idx_class = _idx_class;
     // The thunk table address is kept in _ptrs and also handed to the delegates holder, which
     // passes it back on every synchronous call.
-    Int64 delegates = _ptrs = ptrs;
+    _ptrs = ptrs;
     debug = dbg;
     sdyalog = (sTelsalinInterfaces*)sd;
-    this.delegates = new ToTelsalinDelegates(delegates);
+    this.delegates = new ToTelsalinDelegates(ptrs);
   }
 
   /// <summary>
