@@ -194,7 +194,7 @@ public class TelsalinCodeGenerator : CodeCompiler {
 		 string FileNamesToAPL="";
 		 foreach(string fn in FileNames){
 			FileNamesToAPL +="\"";
-			FileNamesToAPL +=((string)fn);
+			FileNamesToAPL +=fn;
 			FileNamesToAPL +="\" ";
 		};
 		return FileNamesToAPL;
@@ -300,7 +300,7 @@ public class TelsalinCodeGenerator : CodeCompiler {
 			do {
                 sInputLine = srOutputReader.ReadLine();
                 if (sInputLine != null) {
-					results.Output.Add((String)sInputLine);
+					results.Output.Add(sInputLine);
 					System.Text.RegularExpressions.Match m=outputReg.Match(sInputLine);
 					if (m.Success){
 						char[] delim={')'};
@@ -322,7 +322,7 @@ public class TelsalinCodeGenerator : CodeCompiler {
 						CompErr.ErrorText=errs[2];
 						for (int i=3;i<errs.Length;i++){
 							CompErr.ErrorText+=":"+errs[i];}
-						results.Errors.Add((CompilerError)CompErr);
+						results.Errors.Add(CompErr);
 					}
 				}  // if
 			}
@@ -544,9 +544,9 @@ public class TelsalinCodeGenerator : CodeCompiler {
 		}//DC bug, passed string/empty array in place of string/empty array/array
 		if (1==e.Parameters.Count){
 			CodeExpression cex=e.Parameters[0];
-			if (cex.GetType()==(new System.CodeDom.CodePrimitiveExpression()).GetType()){
+			if (cex.GetType()==typeof(System.CodeDom.CodePrimitiveExpression)){
 				object cprv=((System.CodeDom.CodePrimitiveExpression)cex).Value;
-				if (cprv != null && cprv.GetType()==(new System.String(' ',1)).GetType()){
+				if (cprv != null && cprv.GetType()==typeof(System.String)){
 					AV.Write(this.Output,186);
 					this.Output.Write(QuoteSnippetString((string)cprv));
 					return;
@@ -581,9 +581,9 @@ public class TelsalinCodeGenerator : CodeCompiler {
 			// output arguments
 			if (1==e.Parameters.Count){
 				CodeExpression cex=e.Parameters[0];
-				if (cex.GetType()==(new System.CodeDom.CodePrimitiveExpression()).GetType()){
+				if (cex.GetType()==typeof(System.CodeDom.CodePrimitiveExpression)){
 					object cprv=((System.CodeDom.CodePrimitiveExpression)cex).Value;
-					if (cprv != null && cprv.GetType()==(new System.String(' ',1)).GetType())
+					if (cprv != null && cprv.GetType()==typeof(System.String))
 					AV.Write(Output,186);
 				}
 
@@ -597,15 +597,15 @@ public class TelsalinCodeGenerator : CodeCompiler {
 
     protected string GetNullToken() {
 
-	StringBuilder odstc=new StringBuilder();
+	StringBuilder token=new StringBuilder();
 
-	odstc.Append(AV.U(185));
-	odstc.Append(AV.U(253));
-	odstc.Append(AV.U(78));
-	odstc.Append(AV.U(83));
-	odstc.Append(AV.U(13));odstc.Append(AV.U(13));
-	odstc.Append(AV.U(248));
-        return odstc.ToString();
+	token.Append(AV.U(185));
+	token.Append(AV.U(253));
+	token.Append(AV.U(78));
+	token.Append(AV.U(83));
+	token.Append(AV.U(13));token.Append(AV.U(13));
+	token.Append(AV.U(248));
+        return token.ToString();
     }
 
 
@@ -723,7 +723,7 @@ public class TelsalinCodeGenerator : CodeCompiler {
     protected override void GenerateVariableDeclarationStatement(CodeVariableDeclarationStatement e) {
         // variable declarations need to happen in either :With's or in the function header
 	if (0==InCondition){
-               AV.Write(Output,193);//lamp
+               AV.Write(Output,193);//semicolon
                this.OutputTypeNamePair(e.Type, e.Name);
         if (e.InitExpression != null){
             AV.Write(Output,245);
@@ -1316,10 +1316,10 @@ public class TelsalinCodeGenerator : CodeCompiler {
         get{		return ".apl"; }
     }
     protected override string CompilerName{		get{
-	string x64= Is64Bit()?"dyalogc64":"dyalogc";
-	if (!IsClassicCompile()) x64+="_unicode";
-	x64+=".exe";
-	return x64;
+	string name= Is64Bit()?"dyalogc64":"dyalogc";
+	if (!IsClassicCompile()) name+="_unicode";
+	name+=".exe";
+	return name;
     	}}
 
 
